@@ -35,6 +35,18 @@ public static class Sqlite
     private const int SQLITE_OPEN_READONLY = 0x1, SQLITE_OPEN_READWRITE = 0x2, SQLITE_OPEN_CREATE = 0x4;
 
     /// <summary>
+    /// Off Windows, the winsqlite3.dll import resolves to the e_sqlite3 library that the NuGet
+    /// package SQLitePCLRaw.lib.e_sqlite3 ships; on Windows the system's winsqlite3.dll still loads.
+    /// </summary>
+    static Sqlite()
+    {
+        if (OperatingSystem.IsWindows())
+            return;
+        NativeLibrary.SetDllImportResolver(typeof(Sqlite).Assembly, (name, assembly, searchPath) =>
+            name == "winsqlite3.dll" ? NativeLibrary.Load("e_sqlite3", assembly, searchPath) : IntPtr.Zero);
+    }
+
+    /// <summary>
     /// Copies a live database through SQLite's online backup API and then runs quick_check on the
     /// copy; any failure throws IOException.
     /// </summary>
