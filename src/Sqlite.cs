@@ -81,9 +81,12 @@ public static class Sqlite
                 var deadline = DateTime.UtcNow.AddSeconds(8);
                 int rc;
                 // The copy moves 256 pages per step, so the game can write between steps; if the
-                // source changes, SQLite restarts the copy.
+                // source changes, SQLite restarts the copy; the deadline also ends a copy that keeps
+                // restarting.
                 while ((rc = sqlite3_backup_step(backup, 256)) != SQLITE_DONE)
                 {
+                    if (rc == SQLITE_OK && DateTime.UtcNow >= deadline)
+                        throw new IOException("SQLite online backup did not finish in time: " + Path.GetFileName(source));
                     if (rc != SQLITE_OK)
                     {
                         // BUSY or LOCKED is retried every 25 ms until the deadline; any other

@@ -11,9 +11,9 @@ public static Dictionary<string,string>Read(string path){
  var lines=File.ReadAllLines(path,Encoding.UTF8);if(lines.Length==0||lines[^1]!="END")throw new IOException("Incomplete request.");
  // A key must have at least one character before the first '='. Later '=' signs stay in the value,
  // and a repeated key throws.
- var d=new Dictionary<string,string>();foreach(var line in lines[..^1]){int i=line.IndexOf('=');if(i<1)throw new IOException("Invalid protocol record.");d.Add(line[..i],Decode(line[(i+1)..]));}
+ var d=new Dictionary<string,string>();foreach(var line in lines[..^1]){int i=line.IndexOf('=');if(i<1)throw new IOException("Invalid protocol record.");if(!d.TryAdd(line[..i],Decode(line[(i+1)..])))throw new IOException("Repeated protocol record.");}
  return d;}
-public static void Write(string path,Dictionary<string,string>data){Atomic(path,string.Join("\n",data.Select(x=>x.Key+"="+Encode(x.Value)))+"\nEND\n");}
+public static void Write(string path,Dictionary<string,string>data){Atomic(path,string.Concat(data.Select(x=>x.Key+"="+Encode(x.Value)+"\n"))+"END\n");}
 /// <summary>
 /// The temp name is unique and opened with CreateNew, so a stale file is never reused. It is
 /// flushed to disk before the overwriting move.
