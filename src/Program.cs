@@ -26,21 +26,21 @@ public static class Program
             {
                 if (File.GetLastWriteTimeUtc(f) >= cutoff)
                     continue;
-                var journeyName = Path.GetFileName(f)[..^".res.txt".Length];
+                var id = Path.GetFileName(f)[..^".res.txt".Length];
                 // Only GUID-named jobs are touched, so other files that happen to end in
                 // ".res.txt" are never deleted.
-                if (!Guid.TryParse(journeyName, out _))
+                if (!Guid.TryParse(id, out _))
                     continue;
                 foreach (var suffix in new[] { ".req.txt", ".res.txt", ".status.txt" })
                 {
-                    var candidate = Path.Combine(e.Ipc, journeyName + suffix);
+                    var candidate = Path.Combine(e.Ipc, id + suffix);
                     if (File.Exists(candidate))
                         File.Delete(candidate);
                 }
             }
-            catch (Exception stale)
+            catch (Exception ex)
             {
-                e.Log("IPC cleanup skipped entry: " + stale.Message);
+                e.Log("IPC cleanup skipped entry: " + ex.Message);
             }
         }
     }
@@ -63,7 +63,7 @@ public static class Program
             using var instance = new FileStream(Path.Combine(e.Work, "helper.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
             // Runs before any job so leftovers from an earlier crash are handled first.
             e.Recover();
-            e.Log("Helper started 0.4.0");
+            e.Log("Helper started " + Engine.HelperVersion);
             var lastCleanup = DateTime.MinValue;
             var lastHeartbeat = DateTime.MinValue;
             while (true)
@@ -79,14 +79,13 @@ public static class Program
                     Wire.Write(Path.Combine(e.Ipc, "heartbeat.txt"), new()
                     {
                         ["utc"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(),
-                        ["version"] = "0.4.0",
+                        ["version"] = Engine.HelperVersion,
                     });
                     lastHeartbeat = now;
                 }
                 foreach (var req in Directory.EnumerateFiles(e.Ipc, "*.req.txt"))
                 {
-                    var idName = Path.GetFileName(req);
-                    var id = idName[..^".req.txt".Length];
+                    var id = Path.GetFileName(req)[..^".req.txt".Length];
                     if (!Guid.TryParse(id, out _))
                         continue;
                     var resp = Path.Combine(e.Ipc, id + ".res.txt");
@@ -106,7 +105,7 @@ public static class Program
                         Wire.Write(Path.Combine(e.Ipc, "heartbeat.txt"), new()
                         {
                             ["utc"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(),
-                            ["version"] = "0.4.0",
+                            ["version"] = Engine.HelperVersion,
                         });
                         Wire.Write(Path.Combine(e.Ipc, id + ".status.txt"), new() { ["stage"] = stage });
                     };
