@@ -1,4 +1,4 @@
-using System.Text; using System.Text.Json;
+using System.Text;
 
 namespace NativeSaves;
 public static class Wire{
